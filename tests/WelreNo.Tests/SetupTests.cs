@@ -35,11 +35,12 @@ namespace WelreNo.Tests
             Assert.Contains("✅ 安装完成", console);
             Assert.True(File.Exists(Path.Combine(Dir, "中衡域智能图片管理系统.exe")));
             Assert.Equal(console.Trim(), File.ReadAllText(log).Trim());
-            File.Delete(log);
 
-            // 目标路径的上级是一个文件：目录不可写，退出码 3，日志写入默认位置
-            Assert.Equal(3, RunSilent("\"/DIR=" + Path.Combine(Dir, "中衡域智能图片管理系统.exe", "sub") + "\" /NOSHORTCUT /NOSTART", out console));
-            Assert.Contains("❌ 安装目录不可写", console);
+            // 目标路径的上级是一个文件：目录不可写，退出码 3，❌ 写进 /LOG 指定的日志
+            string bad = Path.Combine(Dir, "中衡域智能图片管理系统.exe", "sub");
+            Assert.Equal(3, RunSilent("\"/DIR=" + bad + "\" /NOSHORTCUT /NOSTART \"/LOG=" + log + "\"", out console));
+            Assert.Contains("❌ 安装目录不可写", File.ReadAllText(log));
+            File.Delete(log);
         }
 
         [Fact]
