@@ -16,6 +16,7 @@ namespace WelreNo.Tests
 {
     public abstract class InstallTestBase : IDisposable
     {
+        protected const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "welreno_" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
@@ -29,7 +30,7 @@ namespace WelreNo.Tests
                     p.WaitForExit();
                 }
             }
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey, true))
             {
                 if (run != null) run.DeleteValue(Installer.RunValueName, false);
             }

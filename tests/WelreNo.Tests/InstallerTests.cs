@@ -96,7 +96,7 @@ namespace WelreNo.Tests
         public void J9_AutostartIsSetThenRemovedByALaterInstall()
         {
             Install(autoStart: true);
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
             {
                 string cmd = (string)run.GetValue("NORVENIX");
                 Assert.StartsWith("\"" + Dir, cmd);
@@ -104,7 +104,7 @@ namespace WelreNo.Tests
                 Assert.EndsWith("Agent接口服务.py\" 8765", cmd);
             }
             Install(autoStart: false);
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
                 Assert.Null(run.GetValue("NORVENIX"));
         }
 

@@ -83,7 +83,7 @@ namespace WelreNo.Tests
             Assert.NotEqual(0, started);
             Assert.True(File.Exists(Path.Combine(Dir, "卸载.bat")));
             Assert.NotEqual("", (string)Microsoft.Win32.Registry.CurrentUser
-                .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").GetValue(Installer.RunValueName, ""));
+                .OpenSubKey(RunKey).GetValue(Installer.RunValueName, ""));
         }
 
         // 在 /proc 里找命令行含该 exe 的进程，找到后结束它并返回其 pid
