@@ -510,14 +510,18 @@ namespace WelreNo
             // Leaves the install folder first so the console's current directory is not inside the
             // tree being removed.
             sb.AppendLine("cd /d \"%TEMP%\"");
-            // This also deletes the running script itself. Output is not redirected, so any errors
-            // remain visible before the pause.
+            // This also deletes the running script itself, so the last lines form one block that cmd
+            // reads whole before it runs. Output is not redirected, so any errors remain visible
+            // before the pause.
+            sb.AppendLine("(");
             sb.AppendLine("rmdir /s /q \"" + dir + "\"");
             sb.AppendLine("echo.");
             sb.AppendLine("echo 卸载完成。");
             sb.AppendLine("pause");
+            sb.AppendLine(")");
 
-            File.WriteAllText(Path.Combine(dir, "卸载.bat"), sb.ToString(), Encoding.UTF8);
+            // No BOM: cmd would read it as part of the first command, so echo off would not apply.
+            File.WriteAllText(Path.Combine(dir, "卸载.bat"), sb.ToString(), new UTF8Encoding(false));
         }
 
 
