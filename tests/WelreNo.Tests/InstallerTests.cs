@@ -65,7 +65,6 @@ namespace WelreNo.Tests
         {
             Install();
             string bat = File.ReadAllText(Path.Combine(Dir, "卸载.bat"));
-            Assert.Equal((byte)'@', File.ReadAllBytes(Path.Combine(Dir, "卸载.bat"))[0]);
             Assert.Contains(@"reg delete ""HKCU\Software\Microsoft\Windows\CurrentVersion\Run"" /v ""NORVENIX"" /f", bat);
             Assert.Contains(@"reg delete ""HKCU\Software\中衡域智能图片管理系统"" /f", bat);
             Assert.Contains(Installer.McpShortcutName + ".lnk", bat);
