@@ -52,8 +52,8 @@ namespace WelreNo
         {
             // Null callbacks become no-ops, so the rest of the class calls _log and _progress
             // without null checks.
-            _log = log ?? new Action<string>(delegate(string s) { });
-            _progress = progress ?? new Action<int>(delegate(int p) { });
+            _log = log ?? (s => { });
+            _progress = progress ?? (p => { });
         }
 
         private void Log(string fmt, params object[] a)
