@@ -205,7 +205,7 @@ namespace WelreNo {
                 bool ok = Installer.HealthCheck(out health);
                 string tip = "安装完成！\r\n\r\n安装目录：" + dir +
                              "\r\n\r\n桌面已创建：中衡域智能图片管理系统（打开软件）、中衡域智能图片管理系统·MCP接口（MCP接口服务）" +
-                             "\r\n\r\nMCP 接口 HTTP 服务：http://127.0.0.1:" + 8765 +
+                             "\r\n\r\nMCP 接口 HTTP 服务：http://127.0.0.1:" + Installer.DefaultPort +
                              "\r\n连接结果：" + (ok ? ("✅ 已连接\r\n" + health) : "⚠ 未连接，请双击安装目录里的「启动MCP接口服务.bat」");
                 MessageBox.Show(this, tip, "安装成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
             } else {
